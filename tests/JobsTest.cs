@@ -136,6 +136,7 @@ namespace weborbee.Tests
             try
             {
                 Assert.True( process.WaitForExit( 20000 ), "the program did not return" );
+                // The untimed wait also lets the asynchronous output readers finish.
                 process.WaitForExit();
                 Assert.Contains( expected, text( output ) );
                 Assert.Equal( usage, text( output ).Contains( "Usage:" ) );

@@ -11,7 +11,8 @@ namespace Weborb.Config
     {
         public ORBConfig( string[] sections )
         {
-            string configPath = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "weborb.config" );
+            string directory = AppDomain.CurrentDomain.BaseDirectory;
+            string configPath = Path.Combine( directory, "weborb.config" );
             if( Array.IndexOf( sections, "logging" ) < 0 || !File.Exists( configPath ) )
                 return;
 
@@ -21,7 +22,7 @@ namespace Weborb.Config
 
             // The log file's path is relative to the configuration's folder.
             if( logFile != null && logFile.Value.Length > 0 )
-                Log.addLogger( "configlogger", new FileLogger( Path.Combine( Path.GetDirectoryName( configPath ), logFile.Value ) ) );
+                Log.addLogger( "configlogger", new FileLogger( Path.Combine( directory, logFile.Value ) ) );
         }
     }
 }
