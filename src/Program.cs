@@ -228,6 +228,9 @@ namespace weborbee
                 target += Path.DirectorySeparatorChar;
 
             weborbPath.SetValue("WebORBPath", target);
+            weborbPath.Close();
+            companyKey.Close();
+            software.Close();
 
             RegistryKey key = Registry.LocalMachine.
                 OpenSubKey(@"SYSTEM\CurrentControlSet\Services\WeborbService", true);
@@ -235,6 +238,7 @@ namespace weborbee
             // keep paths with spaces intact. Without -runservice, the service manager would launch
             // the console server instead of ServiceBase.Run.
             key.SetValue("ImagePath", "\"" + Assembly.GetExecutingAssembly().Location + "\" -runservice");
+            key.Close();
 
             return true;
         }
