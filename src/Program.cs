@@ -124,9 +124,7 @@ namespace weborbee
                 // by default use logging to the console
                 if( !useConfigLog )
                 {
-                    ILogger _logger;
-                    _logger = new ConsoleLogger();
-                    Log.addLogger( "consolelogger", _logger );
+                    Log.addLogger( "consolelogger", new ConsoleLogger() );
                 }
 
                 Console.WriteLine( "WebORB Enterprise Edition 3.2 Beta 4. (C) Tidewater Softworks, LLC 2003-2007\n" );
