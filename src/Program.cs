@@ -200,7 +200,6 @@ namespace weborbee
             FileInfo fileInfo = new FileInfo(Assembly.GetExecutingAssembly().Location);
 
             string target = Path.Combine(fileInfo.Directory.FullName, "bin");
-            string weborbDLLPath = Path.Combine(target, "weborb.dll");
 
             // /assemblypath tells the service installer which executable to register.
             string weborbLocationArg = string.Format("/assemblypath={0}", Assembly.GetExecutingAssembly().Location);
@@ -252,10 +251,6 @@ namespace weborbee
                 WeborbServiceInstaller installer = new WeborbServiceInstaller();
 
                 transactedInstaller.Installers.Add(installer);
-
-                FileInfo fileInfo = new FileInfo(Assembly.GetExecutingAssembly().Location);
-                string target = Path.Combine(fileInfo.Directory.FullName, "bin");
-                target = Path.Combine(target, "weborb.dll");
 
                 string weborbLocationArg = string.Format("/assemblypath={0}  /u", Assembly.GetExecutingAssembly().Location);
 
