@@ -217,15 +217,15 @@ namespace weborbee
             RegistryKey hklm = Registry.LocalMachine;
             RegistryKey software = hklm.OpenSubKey("Software", true);
             RegistryKey companyKey = software.CreateSubKey("Midnight Coders");
-            RegistryKey weborbPath = companyKey.CreateSubKey("WebORB");
+            RegistryKey weborbKey = companyKey.CreateSubKey("WebORB");
 
             // The stored path always ends with a separator, e.g. "C:\app\bin" becomes
             // "C:\app\bin\".
             if (!target.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 target += Path.DirectorySeparatorChar;
 
-            weborbPath.SetValue("WebORBPath", target);
-            weborbPath.Close();
+            weborbKey.SetValue("WebORBPath", target);
+            weborbKey.Close();
             companyKey.Close();
             software.Close();
 

@@ -33,15 +33,15 @@ namespace weborbee
         public WeborbServiceInstaller()
         {
             InitializeComponent();
-            ServiceProcessInstaller process = new ServiceProcessInstaller();
+            ServiceProcessInstaller processInstaller = new ServiceProcessInstaller();
 
-            process.Account = ServiceAccount.LocalSystem;
-            ServiceInstaller serviceAdmin = new ServiceInstaller();
+            processInstaller.Account = ServiceAccount.LocalSystem;
+            ServiceInstaller serviceInstaller = new ServiceInstaller();
 
-            serviceAdmin.ServiceName = "WeborbService";
-            serviceAdmin.StartType = ServiceStartMode.Automatic;
-            Installers.Add(serviceAdmin);
-            Installers.Add(process);
+            serviceInstaller.ServiceName = "WeborbService";
+            serviceInstaller.StartType = ServiceStartMode.Automatic;
+            Installers.Add(serviceInstaller);
+            Installers.Add(processInstaller);
         }
     }
 }
