@@ -12,7 +12,7 @@ namespace weborbee.Tests
     /// <summary>
     /// Starts the built weborbee.exe, copied beside this assembly, as a user would.
     /// </summary>
-    public class JobsTest
+    public class WeborbeeTest
     {
         static readonly string dir = AppDomain.CurrentDomain.BaseDirectory;
 
